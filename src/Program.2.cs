@@ -1,5 +1,4 @@
 using System;
-using System.Security.Principal;
 using Microsoft.Web.WebView2.Core;
 
 namespace IxleVel;
@@ -26,11 +25,11 @@ internal static class Program
         // processed.
         if (args.Length > 1) return;
         string command = args.Length == 0 ? "" : args[0];
-        // The mutex is named per user SID in the Local namespace, so each user session gets its
+        // The mutex is named per user name in the Local namespace, so each user session gets its
         // own single instance.
         using var singleton = new System.Threading.Mutex(
             true, @"Local\IxleVel." +
-                 WindowsIdentity.GetCurrent().User!.Value, out bool first);
+                 Environment.UserName, out bool first);
         if (!first)
         {
             CommandWindow.Send(command);
