@@ -13,7 +13,7 @@ namespace IxleVel {
   internal static class Library {
     public static readonly string Data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Obvilia Studio", "Wallpaper");
     public static readonly string Root = Path.Combine(Data, "Library");
-    const string TrainHash = "3bf8c918fa533fcc40671629609571c5ae383245cf5f06f0e2c073cc7b06e8c9";
+    const string TrainHash = "77ab96d4eabd0b6718c9cc57e408e6e1e320524b929ccb1c53495f1908e86b94";
     public static readonly Work Train = new Work { Key = "golden-line", PackageId = "golden-line", Title = "The Golden Line", Creator = "Robin Example (nightowl)", Rights = "MIT · https://code.example/golden-line" };
     static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 26 * 1024 * 1024, RecursionLimit = 24 };
     static readonly UTF8Encoding Utf8 = new UTF8Encoding(false, true);

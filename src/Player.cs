@@ -237,7 +237,12 @@ internal sealed class Player : ApplicationContext
         await Apply(work);
         Notify(work.Title + " · " + work.Creator);
     }
-    private bool UseVideo() => lowPower || SystemInformation.PowerStatus.PowerLineStatus == PowerLineStatus.Offline;
+    private bool UseVideo()
+    {
+        // Mono's X11 driver has no power status; there the Video mode setting alone decides.
+        try { return lowPower || SystemInformation.PowerStatus.PowerLineStatus == PowerLineStatus.Offline; }
+        catch (NotImplementedException) { return lowPower; }
+    }
     private async void Tick()
     {
         // Skipped while the queue is busy or a tick is still running, so refreshes never overlap
