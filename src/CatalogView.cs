@@ -42,7 +42,7 @@ namespace IxleVel
             // resolve against the studio site. Any other url leaves target null and shows the
             // coming-soon state.
             if (!string.IsNullOrEmpty(url) &&
-                Uri.TryCreate(new Uri("https://studio.obvilia.com"), url, out parsed) &&
+                Uri.TryCreate(new Uri("https://studio.obvilia.example"), url, out parsed) &&
                 parsed.Scheme == "https" && parsed.IsDefaultPort &&
                 string.IsNullOrEmpty(parsed.UserInfo) &&
                 (platform == "web" || Hosts[platform] == parsed.Host)) target = parsed;
@@ -106,7 +106,7 @@ namespace IxleVel
                 }
                 // The Studio is an internal navigation target; every platform
                 // store always opens in the user's actual default browser.
-                if (target.Host == "studio.obvilia.com") { openStudio(target.AbsoluteUri); return; }
+                if (target.Host == "studio.obvilia.example") { openStudio(target.AbsoluteUri); return; }
                 // UseShellExecute is needed so the url opens in the registered default browser
                 // rather than being started as a file.
                 try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(target.AbsoluteUri) { UseShellExecute = true }); }

@@ -56,6 +56,11 @@ internal sealed class CommandWindow : NativeWindow, IDisposable
         }
         else base.WndProc(ref m);
     }
-    public void Dispose() => DestroyHandle();
+    // Mono's DestroyHandle throws for a window that belongs to no control; there it is only released.
+    public void Dispose()
+    {
+        try { DestroyHandle(); }
+        catch (InvalidCastException) { ReleaseHandle(); }
+    }
     private struct Copy { public nint Tag; public int Size; public nint Data; }
 }
