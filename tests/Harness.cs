@@ -93,8 +93,12 @@ static class Harness
     public static string[] Rows(LibraryWindow window) =>
         Get<ListView>(window, "items").Items.Cast<ListViewItem>().Select(row => string.Join("|", row.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(x => x.Text))).ToArray();
 
-    public static void Pick(LibraryWindow window, string title) =>
-        Get<ListView>(window, "items").Items.Cast<ListViewItem>().Last(row => row.Text == title).Selected = true;
+    public static void Pick(LibraryWindow window, string title)
+    {
+        var items = Get<ListView>(window, "items");
+        items.SelectedItems.Clear();
+        items.Items.Cast<ListViewItem>().Last(row => row.Text == title).Selected = true;
+    }
 
     public static async Task SignIn(StudioAccount account)
     {
