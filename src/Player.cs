@@ -278,8 +278,8 @@ internal sealed class Player : ApplicationContext
                 }
             }
             // A surface detached from its shell parent, for example after Explorer restarts, is
-            // rebuilt by applying the work again.
-            if (surface!.IsDisposed || !surface.IsHandleCreated || Shell.GetParent(surface.Handle) == IntPtr.Zero) { await Apply(current); return; }
+            // rebuilt by applying the work again; clearing ready makes EnsureSurface build a new one.
+            if (surface!.IsDisposed || !surface.IsHandleCreated || Shell.GetParent(surface.Handle) == IntPtr.Zero) { ready = false; await Apply(current); return; }
             bool rawCovered = Shell.OtherAppCovers(ScreenForUse().Bounds);
             // Pauses only when coverage is seen on three ticks in a row, about four seconds at 2 s
             // each, so brief overlaps don't pause it.
