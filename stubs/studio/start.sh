@@ -9,6 +9,8 @@ if [ ! -f "$here/cert.pem" ]; then
   openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=$host" -addext "subjectAltName=DNS:$host" \
     -keyout "$here/key.pem" -out "$here/cert.pem" 2>/dev/null
 fi
+# Mono's BTLS store names a certificate by its subject, so an older one for the same name would stay.
+rm -f ~/.config/.mono/new-certs/Trust/"$(openssl x509 -subject_hash -noout -in "$here/cert.pem")".0
 cert-sync --quiet --user "$here/cert.pem"
 grep -q "[[:space:]]$host\$" /etc/hosts || echo "127.0.0.1 $host" >> /etc/hosts
 answers() { curl -s -o /dev/null --cacert "$here/cert.pem" "https://$host/api/products"; }
