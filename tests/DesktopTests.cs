@@ -71,6 +71,15 @@ public class DesktopTests
             });
         }
         Assert.Equal(uri, Library.Linked().Single(x => x.Key == linked.Key).RuntimeUrl);
+        var account = new StudioAccount();
+        await SignIn(account);
+        File.WriteAllText(Selected, "account:harbor-rain");
+        WithPlayer("--start", async player =>
+        {
+            Assert.Equal("harbor-rain", Get<Work>(player, "current").AccountSlug);
+            await Task.CompletedTask;
+        });
+        await account.SignOut();
     }
 
     [Fact]

@@ -23,7 +23,7 @@ namespace IxleVel.Tests;
 static class Harness
 {
     public const string Site = "https://studio.obvilia.example";
-    public static readonly string Selected = Path.Combine(Library.Data, "selected.txt");
+    public static readonly string Selected = Path.Combine(Directory.CreateDirectory(Library.Data).FullName, "selected.txt");
 
     /// <summary>
     /// One message loop for the whole run: under Mono, WinForms posts to the first UI thread only.
