@@ -85,7 +85,7 @@ static class Harness
         target.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public)!.Invoke(target, args);
 
     public static string Shown(Player player) =>
-        Get<Microsoft.Web.WebView2.WinForms.WebView2>(Get<DesktopSurface>(player, "surface"), "browser").CoreWebView2.Shown;
+        Get<Microsoft.Web.WebView2.WinForms.WebView2>(Get<DesktopSurface>(player, "surface"), "browser").Text;
 
     public static LibraryWindow Window(StudioAccount account, Action<string>? openFile = null, Action<string>? chooseOwned = null) =>
         new(SystemIcons.Application, _ => { }, openFile ?? (_ => { }), account, chooseOwned ?? (_ => { }), () => { });

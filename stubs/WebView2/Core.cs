@@ -75,8 +75,6 @@ public class CoreWebView2
 
     public CoreWebView2Settings Settings { get; } = new();
     public bool IsMuted { get; set; }
-    /// <summary>What the last navigation shows: the mapped file, or that there is none.</summary>
-    public string Shown { get; private set; } = "";
 
     public event EventHandler<CoreWebView2LaunchingExternalUriSchemeEventArgs> LaunchingExternalUriScheme;
     public event EventHandler<CoreWebView2NavigationStartingEventArgs> FrameNavigationStarting;
@@ -98,8 +96,8 @@ public class CoreWebView2
         var target = new Uri(uri);
         string file = folders.TryGetValue(target.Host, out string folder)
             ? Path.Combine(folder, Uri.UnescapeDataString(target.AbsolutePath.TrimStart('/'))) : null;
-        Shown = file != null && File.Exists(file) ? file + target.Query : "No page for " + uri;
-        owner.Text = Shown;
+        // The control writes which page it shows: the mapped file, or that there is none.
+        owner.Text = file != null && File.Exists(file) ? file + target.Query : "No page for " + uri;
         owner.Invalidate();
     }
 
