@@ -34,12 +34,13 @@ internal sealed class Player : ApplicationContext
     public Player(string first)
     {
         // Leftover session folders from an earlier run are wiped so each start begins with no
-        // stored browser session.
+        // stored browser session; files still held by a lingering helper are left.
         Directory.CreateDirectory(Library.Data);
         foreach (string name in new[] { "Session", "AccountSession" })
         {
             string path = Path.Combine(Library.Data, name);
-            if (Directory.Exists(path)) Directory.Delete(path, true);
+            try { if (Directory.Exists(path)) Directory.Delete(path, true); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
         }
         icon = System.Drawing.Icon.ExtractAssociatedIcon(Application.ExecutablePath)!;
         tray = new NotifyIcon
@@ -249,6 +250,9 @@ internal sealed class Player : ApplicationContext
         // with user commands.
         if (!ready || closing || current == null || refreshing || !queue.IsCompleted) return;
         refreshing = true;
+        // The tick holds the queue until it ends, so a command that arrives meanwhile waits for it.
+        var turn = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        queue = turn.Task;
         try
         {
             // Online works are re-fetched every five minutes; if the fetch fails and the work is
@@ -296,7 +300,7 @@ internal sealed class Player : ApplicationContext
             }
         }
         catch (Exception ex) { Notify(ex.Message); }
-        finally { refreshing = false; }
+        finally { refreshing = false; turn.SetResult(true); }
     }
 
     private void Choose(Work work) => queue = ApplyAfter(queue, work);
@@ -340,7 +344,8 @@ internal sealed class Player : ApplicationContext
         if (!closing && current?.AccountSlug != null)
             try { await Apply(Library.Train); } catch (Exception ex) { Notify(ex.Message); }
         string source = Path.Combine(Library.Data, "AccountSession");
-        try { if (Directory.Exists(source)) Directory.Delete(source, true); } catch (IOException) { }
+        try { if (Directory.Exists(source)) Directory.Delete(source, true); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
     }
     private void ShowLibrary()
     {
@@ -415,7 +420,7 @@ internal sealed class Player : ApplicationContext
                 if (Directory.Exists(path)) Directory.Delete(path, true);
             }
         }
-        catch (IOException) { }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
         base.ExitThreadCore();
     }
 }

@@ -200,10 +200,10 @@ namespace IxleVel {
       try {
         var page = await StudioAccount.Catalog(nextPage.Value, life.Token);
         if (life.IsCancellationRequested) return;
-        var next = page.wallpapers ?? new OwnedWallpaper[0];
+        var next = (page.wallpapers ?? new OwnedWallpaper[0]).Where(x => x != null).ToArray();
         // Merge the new page into the existing list. For a repeated slug the earlier entry is
         // kept.
-        publicWorks = publicWorks.Concat(next).GroupBy(x => x.slug).Select(g => g.First()).ToArray();
+        publicWorks = publicWorks.Concat(next).Where(x => x != null).GroupBy(x => x.slug).Select(g => g.First()).ToArray();
         nextPage = page.next; more.Visible = nextPage != null;
         RefreshWorks(current);
         await LoadPosters(next);

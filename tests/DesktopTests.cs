@@ -26,16 +26,24 @@ public class DesktopTests
     public void PlainLaunchPutsTheGoldenLineOnTheSurface()
     {
         File.Delete(Selected);
-        WithPlayer("", async player =>
+        // A session file that cannot be deleted, as one held by a lingering browser helper.
+        string held = Path.Combine(Directory.CreateDirectory(Path.Combine(Library.Data, "Session")).FullName, "held");
+        File.WriteAllText(held, "");
+        System.Diagnostics.Process.Start("chattr", $"+i \"{held}\"")!.WaitForExit();
+        try
         {
-            Assert.Same(Library.Train, Get<Work>(player, "current"));
-            Assert.EndsWith(Path.Combine("GoldenLine", "desktop.html"), Shown(player));
-            Assert.Equal("golden-line", File.ReadAllText(Selected));
-            Assert.True(Get<LibraryWindow>(player, "collection").Visible);
-            Call(player, "Enqueue", "--capture");
-            await Idle(player);
-            Assert.Contains(Directory.GetFiles(Path.Combine(Library.Data, "Diagnostics")), file => file.EndsWith(".json"));
-        });
+            WithPlayer("", async player =>
+            {
+                Assert.Same(Library.Train, Get<Work>(player, "current"));
+                Assert.EndsWith(Path.Combine("GoldenLine", "desktop.html"), Shown(player));
+                Assert.Equal("golden-line", File.ReadAllText(Selected));
+                Assert.True(Get<LibraryWindow>(player, "collection").Visible);
+                Call(player, "Enqueue", "--capture");
+                await Idle(player);
+                Assert.Contains(Directory.GetFiles(Path.Combine(Library.Data, "Diagnostics")), file => file.EndsWith(".json"));
+            });
+        }
+        finally { System.Diagnostics.Process.Start("chattr", $"-i \"{held}\"")!.WaitForExit(); }
     }
 
     [Fact]
