@@ -180,7 +180,7 @@ namespace IxleVel
             // is never reachable from the next one.
             view.ClearVirtualHostNameToFolderMapping("player.obvilia.invalid");
             view.ClearVirtualHostNameToFolderMapping("content.obvilia.invalid");
-            if (work.Key == Library.Train.Key)
+            if (work.Key == Library.GoldenLine.Key)
             {
                 view.SetVirtualHostNameToFolderMapping("player.obvilia.invalid", Path.Combine(assets, "GoldenLine"), CoreWebView2HostResourceAccessKind.Deny);
                 view.Navigate(Player + "desktop.html" + (video ? "?mode=video" : ""));

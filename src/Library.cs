@@ -13,8 +13,8 @@ namespace IxleVel {
   internal static class Library {
     public static readonly string Data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Obvilia Studio", "Wallpaper");
     public static readonly string Root = Path.Combine(Data, "Library");
-    const string TrainHash = "77ab96d4eabd0b6718c9cc57e408e6e1e320524b929ccb1c53495f1908e86b94";
-    public static readonly Work Train = new Work { Key = "golden-line", PackageId = "golden-line", Title = "The Golden Line", Creator = "Robin Example (nightowl)", Rights = "MIT · https://code.example/golden-line" };
+    const string GoldenLineHash = "77ab96d4eabd0b6718c9cc57e408e6e1e320524b929ccb1c53495f1908e86b94";
+    public static readonly Work GoldenLine = new Work { Key = "golden-line", PackageId = "golden-line", Title = "The Golden Line", Creator = "Robin Example (nightowl)", Rights = "MIT · https://code.example/golden-line" };
     static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 26 * 1024 * 1024, RecursionLimit = 24 };
     static readonly UTF8Encoding Utf8 = new UTF8Encoding(false, true);
     /// <summary>
@@ -31,21 +31,21 @@ namespace IxleVel {
     public static string Folder(Work work) { return Path.Combine(work.RuntimeUrl == null ? Root : Path.Combine(Data, work.AccountSlug == null ? "Session" : "AccountSession"), work.Key, work.Hash); }
     
     public static IEnumerable<Work> Installed() {
-      yield return Train;
+      yield return GoldenLine;
       if (!Directory.Exists(Root)) yield break;
       foreach (var dir in Directory.GetDirectories(Root)) {
         Work work = null;
         try { work = Json.Deserialize<Work>(File.ReadAllText(Path.Combine(dir, "work.json"))); }
         catch (Exception ex) when (ex is IOException || ex is ArgumentException || ex is InvalidOperationException) { continue; }
-        // Entries are skipped when a stored copy of the bundled work would duplicate the Train
+        // Entries are skipped when a stored copy of the bundled work would duplicate the built-in
         // entry, or when the key and hash are not 64 lowercase hex chars. The key must also equal
         // the folder name, so a renamed folder cannot alias another path.
-        if (work == null || work.Key == Hash(Utf8.GetBytes(Train.Key)) && work.Hash == TrainHash || !SafeHash(work.Hash) || work.Key != Path.GetFileName(dir) || !SafeHash(work.Key)) continue;
+        if (work == null || work.Key == Hash(Utf8.GetBytes(GoldenLine.Key)) && work.Hash == GoldenLineHash || !SafeHash(work.Hash) || work.Key != Path.GetFileName(dir) || !SafeHash(work.Key)) continue;
         yield return work;
       }
     }
     public static string Thumbnail(Work work) {
-      if (work.Key == Train.Key) return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Assets", "GoldenLine", "thumbnail.jpg");
+      if (work.Key == GoldenLine.Key) return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Assets", "GoldenLine", "thumbnail.jpg");
       return Path.Combine(Data, "Thumbnails", work.Key + "-" + work.Hash + ".jpg");
     }
 
@@ -101,8 +101,8 @@ namespace IxleVel {
       byte[] payload = Convert.FromBase64String(scene.data);
       if (payload.Length != scene.bytes || Hash(payload) != scene.sha256) throw new InvalidDataException("Wallpaper checksum did not match.");
       // The bundled offline package is recognised by id, checksum and HTML type together and maps
-      // to the built-in Train entry, so nothing is written to disk for it.
-      if (runtimeUrl == null && package.id == Train.Key && scene.sha256 == TrainHash && html) return Train;
+      // to the built-in Golden Line entry, so nothing is written to disk for it.
+      if (runtimeUrl == null && package.id == GoldenLine.Key && scene.sha256 == GoldenLineHash && html) return GoldenLine;
       // Exports without a package id carry "local-" plus the scene hash. Re-importing one returns
       // the matching installed work (same hash and revision) instead of creating a second copy.
       if (runtimeUrl == null && package.id == "local-" + scene.sha256) foreach (var work in Installed()) if (work.PackageId == null && work.Hash == scene.sha256 && work.Revision == package.revision) return work;
@@ -167,7 +167,7 @@ namespace IxleVel {
     }
     public static byte[] Export(Work work) {
       if (work.RuntimeUrl != null) throw new InvalidDataException("Only an offline edition can be exported.");
-      if (work.Key == Train.Key) return File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Assets", "GoldenLine", "golden-line.obviliawall"));
+      if (work.Key == GoldenLine.Key) return File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Assets", "GoldenLine", "golden-line.obviliawall"));
       var payload = File.ReadAllBytes(Path.Combine(Folder(work), work.Mime == "video/mp4" ? "scene.mp4" : "scene.txt"));
       // The scene is re-hashed before export, so a corrupted file is never packaged.
       if (Hash(payload) != work.Hash) throw new InvalidDataException("The installed scene failed its checksum.");

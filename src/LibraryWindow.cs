@@ -35,7 +35,7 @@ namespace IxleVel {
     /// <summary>
     /// The built-in work is labelled Included even if it has a runtime URL.
     /// </summary>
-    static string Source(Work work) => work.Key == Library.Train.Key
+    static string Source(Work work) => work.Key == Library.GoldenLine.Key
       ? T("Included", "기본 제공", "標準搭載")
       : work.RuntimeUrl != null ? T("Studio link", "스튜디오 연결", "スタジオ連携")
       : T("Offline edition", "오프라인 소장판", "オフライン版");

@@ -158,9 +158,9 @@ internal sealed class Player : ApplicationContext
         try
         {
             string file = Library.Thumbnail(work);
-            // The built-in Train work, account items and works that already have a thumbnail are
+            // The Golden Line, account items and works that already have a thumbnail are
             // never captured.
-            if (work.Key == Library.Train.Key || work.AccountSlug != null ||
+            if (work.Key == Library.GoldenLine.Key || work.AccountSlug != null ||
                 File.Exists(file)) return;
             // Waits about 1.7 s for the artwork to render, then drops the capture if the work
             // changed or the surface reset meanwhile.
@@ -194,10 +194,10 @@ internal sealed class Player : ApplicationContext
         // quietly.
         if (command is "" || command == "--start")
         {
-            // With no saved choice, this falls back to the built-in Train work; an unknown key
+            // With no saved choice, this falls back to the built-in Golden Line; an unknown key
             // does the same below.
-            string key = File.Exists(currentFile) ? File.ReadAllText(currentFile) : Library.Train.Key;
-            work = Library.Installed().FirstOrDefault(x => x.Key == key) ?? Library.Train;
+            string key = File.Exists(currentFile) ? File.ReadAllText(currentFile) : Library.GoldenLine.Key;
+            work = Library.Installed().FirstOrDefault(x => x.Key == key) ?? Library.GoldenLine;
             if (command == "") ShowLibrary();
             if (key.StartsWith("account:", StringComparison.Ordinal) && account.Connected)
             {
@@ -222,7 +222,7 @@ internal sealed class Player : ApplicationContext
             }
         }
         else if (command is "ixlevel://apply/golden-line" or "ixlevel://apply/golden-line/")
-            work = Library.Train;
+            work = Library.GoldenLine;
         else if (command.StartsWith("ixlevel:", StringComparison.OrdinalIgnoreCase))
         {
             var uri = Library.PackageUrl(command);
@@ -256,7 +256,7 @@ internal sealed class Player : ApplicationContext
         try
         {
             // Online works are re-fetched every five minutes; if the fetch fails and the work is
-            // still current, it falls back to Train.
+            // still current, it falls back to the Golden Line.
             if (current.RuntimeUrl != null && DateTime.UtcNow - lastOnline > TimeSpan.FromMinutes(5))
             {
                 var work = current;
@@ -277,7 +277,7 @@ internal sealed class Player : ApplicationContext
                 catch { result = 1; }
                 if (result == 1 && work == current)
                 {
-                    await Apply(Library.Train);
+                    await Apply(Library.GoldenLine);
                     Notify("Open Studio to renew access to your wallpaper.");
                 }
             }
@@ -291,9 +291,9 @@ internal sealed class Player : ApplicationContext
             priorCoverage = rawCovered;
             bool halted = paused || locked || rawCovered && coveredTicks >= 2;
             surface.Pause(halted);
-            // Switching between video and live rendering on power changes applies only to Train,
-            // and only while it is running.
-            if (!halted && current.Key == Library.Train.Key && actualVideo != UseVideo())
+            // Switching between video and live rendering on power changes applies only to the
+            // Golden Line, and only while it is running.
+            if (!halted && current.Key == Library.GoldenLine.Key && actualVideo != UseVideo())
             {
                 actualVideo = UseVideo();
                 surface.Select(current, actualVideo);
@@ -339,10 +339,10 @@ internal sealed class Player : ApplicationContext
     private async Task LeaveAccount(Task preceding)
     {
         await preceding;
-        // Leaving the account swaps any owned work back to Train before its session folder is
-        // deleted.
+        // Leaving the account swaps any owned work back to the Golden Line before its session
+        // folder is deleted.
         if (!closing && current?.AccountSlug != null)
-            try { await Apply(Library.Train); } catch (Exception ex) { Notify(ex.Message); }
+            try { await Apply(Library.GoldenLine); } catch (Exception ex) { Notify(ex.Message); }
         string source = Path.Combine(Library.Data, "AccountSession");
         try { if (Directory.Exists(source)) Directory.Delete(source, true); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
@@ -386,12 +386,12 @@ internal sealed class Player : ApplicationContext
         menu.Items.Add(T("Artist and license", "작가 및 라이선스", "作者とライセンス"), null, (_, _) =>
         {
             if (current == null) return;
-            string rights = current.Key == Library.Train.Key ? "MIT · https://artist.example/golden-line" : current.Rights;
+            string rights = current.Key == Library.GoldenLine.Key ? "MIT · https://artist.example/golden-line" : current.Rights;
             MessageBox.Show(current.Title + "\n" + current.Creator + "\n\n" + rights +
                 (current.Source?.notices == null ? "" : "\n\n" + current.Source.notices), "IxleVel");
         });
         menu.Items.Add(new ToolStripMenuItem(T("Video mode", "저전력 영상 모드", "省電力動画モード"), null, (_, _) => { lowPower = !lowPower; Tick(); })
-        { Checked = lowPower, Enabled = current?.Key == Library.Train.Key });
+        { Checked = lowPower, Enabled = current?.Key == Library.GoldenLine.Key });
         menu.Items.Add(new ToolStripMenuItem(T("Pause", "일시 정지", "一時停止"), null, (_, _) => { paused = !paused; Tick(); }) { Checked = paused });
         menu.Items.Add(new ToolStripSeparator());
         menu.Items.Add(T("Quit", "종료", "終了"), null, (_, _) => ExitThread());

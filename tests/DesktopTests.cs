@@ -34,7 +34,7 @@ public class DesktopTests
         {
             WithPlayer("", async player =>
             {
-                Assert.Same(Library.Train, Get<Work>(player, "current"));
+                Assert.Same(Library.GoldenLine, Get<Work>(player, "current"));
                 Assert.EndsWith(Path.Combine("GoldenLine", "desktop.html"), Shown(player));
                 Assert.Equal("golden-line", File.ReadAllText(Selected));
                 Assert.True(Get<LibraryWindow>(player, "collection").Visible);
@@ -68,7 +68,7 @@ public class DesktopTests
         var local = Library.Install(Package("restore-local", Html));
         var uri = Library.PackageUrl(Link("aurora-drift"));
         var linked = Library.Install(await Library.Fetch(uri), uri);
-        foreach (var (key, expected) in new[] { (local.Key, local.Key), ("link:" + linked.Key, linked.Key), ("unknown", Library.Train.Key) })
+        foreach (var (key, expected) in new[] { (local.Key, local.Key), ("link:" + linked.Key, linked.Key), ("unknown", Library.GoldenLine.Key) })
         {
             File.WriteAllText(Selected, key);
             WithPlayer("--start", async player =>
@@ -133,7 +133,7 @@ public class DesktopTests
         Get<Work>(player, "current").RuntimeUrl = new Uri(Site + "/wallpapers/community/ember-field/live/package");
         Set(player, "lastOnline", DateTime.UtcNow.AddMinutes(-6));
         await Tick(player);
-        Assert.Same(Library.Train, Get<Work>(player, "current"));
+        Assert.Same(Library.GoldenLine, Get<Work>(player, "current"));
     });
 
     [Fact]
@@ -178,7 +178,7 @@ public class DesktopTests
     [Fact]
     public void ExportedWorksImportAsThemselves()
     {
-        Assert.Same(Library.Train, Library.Install(Library.Export(Library.Train)));
+        Assert.Same(Library.GoldenLine, Library.Install(Library.Export(Library.GoldenLine)));
         var work = Library.Install(Package("export-me", Html));
         Assert.Equal(work.Key, Library.Install(Library.Export(work)).Key);
         string hash = work.Hash, key = new string('a', 64);

@@ -79,7 +79,7 @@ public class StudioTests
         Assert.Equal("video/mp4", Get<Work>(player, "current").Mime);
         Call(window, "ToggleAccount");
         await Idle(player);
-        Assert.Same(Library.Train, Get<Work>(player, "current"));
+        Assert.Same(Library.GoldenLine, Get<Work>(player, "current"));
     });
 
     [Fact]
