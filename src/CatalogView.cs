@@ -230,10 +230,10 @@ namespace IxleVel
                     Margin = Padding.Empty, Cursor = Cursors.Hand
                 };
                 // The neutral mark is a fallback for a missing image.
-                using (Stream art_stream = Assembly.GetManifestResourceStream("Studio.Catalog." + product.slug + ".jpg")
+                using (Stream stream = Assembly.GetManifestResourceStream("Studio.Catalog." + product.slug + ".jpg")
                     ?? Assembly.GetManifestResourceStream("Studio.Mark"))
-                using (Image stream = Image.FromStream(art_stream))
-                    art.Image = new Bitmap(stream);
+                using (Image image = Image.FromStream(stream))
+                    art.Image = new Bitmap(image);
                 // The PictureBox does not dispose its Image, so the copied bitmap is released
                 // here.
                 art.Disposed += (s, e) => { if (art.Image != null) art.Image.Dispose(); };

@@ -65,10 +65,10 @@ namespace IxleVel
             IntPtr insertAfter = IntPtr.Zero, parent = IntPtr.Zero;
             // Some Explorer builds host the wallpaper directly under Progman,
             // others in a separate WorkerW behind SHELLDLL_DefView.
-            bool fusion = defView != IntPtr.Zero && (childWorker != IntPtr.Zero || (GetWindowLong(progman, -20) & 0x00200000) != 0);
+            bool underProgman = defView != IntPtr.Zero && (childWorker != IntPtr.Zero || (GetWindowLong(progman, -20) & 0x00200000) != 0);
             // In that layout the window is placed right after SHELLDLL_DefView in z-order, so it
             // draws below the icons.
-            if (fusion) { parent = progman; insertAfter = defView; }
+            if (underProgman) { parent = progman; insertAfter = defView; }
             else EnumWindows((candidate, _) =>
             {
                 if (FindWindowEx(candidate, IntPtr.Zero, "SHELLDLL_DefView", null) == IntPtr.Zero) return true;
@@ -87,13 +87,13 @@ namespace IxleVel
             // Adds no-activate and tool-window styles so clicks on the wallpaper never focus it
             // and it stays out of Alt+Tab.
             int extended = GetWindowLong(window, -20) | 0x08000000 | 0x00000080;
-            if (fusion) extended |= 0x00080000;
+            if (underProgman) extended |= 0x00080000;
             SetWindowLong(window, -20, extended);
             SetParent(window, parent);
             if (GetParent(window) != parent) throw new InvalidOperationException("Could not attach to the desktop.");
             // In the Progman layout the window is layered and given full opacity (255), so it
             // still draws.
-            if (fusion) SetLayeredWindowAttributes(window, 0, 255, 0x00000002);
+            if (underProgman) SetLayeredWindowAttributes(window, 0, 255, 0x00000002);
             Point point = new Point { X = monitor.X, Y = monitor.Y };
             // SetWindowPos takes parent-client coordinates, so the monitor's screen origin is
             // converted first; this matters on monitors left of or above the primary.

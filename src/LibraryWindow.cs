@@ -108,8 +108,8 @@ namespace IxleVel {
       refresh.Click += async (s, e) => await RefreshStudio();
       topup.Click += (s, e) => OpenStudio(profile?.wallet_url ?? "/credits");
       var headerActions = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, Padding = new Padding(18, 14, 12, 3), Margin = Padding.Empty };
-      var use = ActionButton(T("Import file…", "파일 가져오기…", "ファイルを読み込む…"));
-      use.Click += (s, e) => {
+      var importFile = ActionButton(T("Import file…", "파일 가져오기…", "ファイルを読み込む…"));
+      importFile.Click += (s, e) => {
         using (var dialog = new OpenFileDialog { Filter = "IxleVel (*.obviliawall)|*.obviliawall", CheckFileExists = true })
           if (dialog.ShowDialog(this) == DialogResult.OK) openFile(dialog.FileName);
       };
@@ -119,7 +119,7 @@ namespace IxleVel {
       browse.Click += (s, e) => OpenStudio("/wallpapers");
       more.Visible = false;
       more.Click += async (s, e) => { if (nextPage != null) await LoadNext(); };
-      headerActions.Controls.AddRange(new Control[] { use, library, browse, more });
+      headerActions.Controls.AddRange(new Control[] { importFile, library, browse, more });
       body.Controls.Add(headerActions, 0, 0);
       items.SmallImageList = thumbnails; items.View = View.Details; items.Dock = DockStyle.Fill; items.FullRowSelect = true; items.HideSelection = false; items.MultiSelect = false; items.BorderStyle = BorderStyle.FixedSingle; items.Margin = new Padding(18, 2, 18, 12); items.BackColor = Color.White; items.ForeColor = Ink;
       items.AccessibleName = T("Installed wallpapers", "설치한 월페이퍼", "インストール済みの壁紙");
@@ -166,14 +166,14 @@ namespace IxleVel {
       if (accountBusy || life.IsCancellationRequested) return;
       accountBusy = true; UpdateAccount(); message.Text = "";
       try {
-        var catalog = await studio.Profile(life.Token);
+        var latest = await studio.Profile(life.Token);
         // Every await can finish after the window has closed. Stop before touching controls once
         // the lifetime token is cancelled.
         if (life.IsCancellationRequested) return;
         // The profile was present and is now null, so the session was lost. Tell the owner before
         // the profile is cleared.
-        if (profile != null && catalog == null) disconnected();
-        profile = catalog;
+        if (profile != null && latest == null) disconnected();
+        profile = latest;
         games.ShowAccount(profile); apps.ShowAccount(profile);
         RefreshWorks(current);
         var page = await StudioAccount.Catalog(1, life.Token);
