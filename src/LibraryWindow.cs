@@ -291,7 +291,7 @@ namespace IxleVel {
         string preview = Library.Thumbnail(work);
         if (File.Exists(preview))
           try { using (var source = Image.FromFile(preview))
-            { var scaled = new Bitmap(source, 64, 36); previewImages.Add(scaled); thumbnails.Images.Add(scaled); row.ImageIndex = thumbnails.Images.Count - 1; } }
+            { var scaled = new Bitmap(source, thumbnails.ImageSize); previewImages.Add(scaled); thumbnails.Images.Add(scaled); row.ImageIndex = thumbnails.Images.Count - 1; } }
           catch (Exception e) when (e is IOException || e is ArgumentException || e is OutOfMemoryException) { }
         items.Items.Add(row);
         // The work now on the desktop always wins the selection. The previously selected local row
@@ -307,7 +307,7 @@ namespace IxleVel {
         var row = new ListViewItem(new[] { work.title, work.creator ?? "", access }) { Tag = work };
         // Only ArgumentException is caught here. A poster that cannot be decoded leaves the row
         // without a thumbnail.
-        if (posters.TryGetValue(work.slug, out byte[] imageBytes)) try { using (var stream = new MemoryStream(imageBytes)) using (var source = Image.FromStream(stream)) { var scaled = new Bitmap(source, 64, 36); previewImages.Add(scaled); thumbnails.Images.Add(scaled); row.ImageIndex = thumbnails.Images.Count - 1; } } catch (ArgumentException) { }
+        if (posters.TryGetValue(work.slug, out byte[] imageBytes)) try { using (var stream = new MemoryStream(imageBytes)) using (var source = Image.FromStream(stream)) { var scaled = new Bitmap(source, thumbnails.ImageSize); previewImages.Add(scaled); thumbnails.Images.Add(scaled); row.ImageIndex = thumbnails.Images.Count - 1; } } catch (ArgumentException) { }
         items.Items.Add(row);
         // A cloud row overrides any local match when it was the previous selection. With no
         // previous cloud row, it is chosen only if its slug equals the active work's AccountSlug.

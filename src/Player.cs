@@ -260,7 +260,6 @@ internal sealed class Player : ApplicationContext
             if (current.RuntimeUrl != null && DateTime.UtcNow - lastOnline > TimeSpan.FromMinutes(5))
             {
                 var work = current;
-                int result = 0;
                 try
                 {
                     var refreshed = work.AccountSlug == null
@@ -274,11 +273,13 @@ internal sealed class Player : ApplicationContext
                         if (refreshed.Hash != work.Hash) await Apply(refreshed);
                     }
                 }
-                catch { result = 1; }
-                if (result == 1 && work == current)
+                catch
                 {
-                    await Apply(Library.GoldenLine);
-                    Notify("Open Studio to renew access to your wallpaper.");
+                    if (work == current)
+                    {
+                        await Apply(Library.GoldenLine);
+                        Notify("Open Studio to renew access to your wallpaper.");
+                    }
                 }
             }
             // A surface detached from its shell parent, for example after Explorer restarts, is
