@@ -1,6 +1,4 @@
 using System;
-using System.IO.Compression;
-using System.Web.Caching;
 using System.Web.Script.Serialization;
 
 namespace IxleVel
