@@ -20,7 +20,7 @@ namespace IxleVel {
     /// <summary>
     /// Redirects are disabled, so a response can only come from the validated Studio URL.
     /// </summary>
-    static readonly HttpClient Client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false }) { Timeout = TimeSpan.FromSeconds(45) };
+    internal static readonly HttpClient Client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false }) { Timeout = TimeSpan.FromSeconds(45) };
     static readonly string Links = Path.Combine(Data, "StudioLinks");
     static string Hash(byte[] bytes) { using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", "").ToLowerInvariant(); }
 

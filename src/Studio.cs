@@ -19,7 +19,6 @@ namespace IxleVel;
 internal sealed class StudioAccount
 {
     private const string Site = "https://studio.obvilia.example";
-    private static readonly HttpClient Client = new(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false }) { Timeout = TimeSpan.FromSeconds(45) };
     private static readonly JavaScriptSerializer Json = new();
     private readonly string tokenFile = Path.Combine(Library.Data, "studio-session.bin");
     private string? token;
@@ -50,7 +49,7 @@ internal sealed class StudioAccount
 
     public static async Task<byte[]?> Poster(string poster, CancellationToken cancel)
     {
-        using var response = await Client.GetAsync(StudioUri(poster), cancel);
+        using var response = await Library.Client.GetAsync(StudioUri(poster), cancel);
         response.EnsureSuccessStatusCode();
         byte[] bytes = await response.Content.ReadAsByteArrayAsync();
         return bytes.Length == 0 ? null : bytes;
@@ -65,7 +64,7 @@ internal sealed class StudioAccount
         string? held = token;
         if (held == null) return null;
         using var request = Request(HttpMethod.Get, "/api/me", held, null);
-        using var response = await Client.SendAsync(request, cancel);
+        using var response = await Library.Client.SendAsync(request, cancel);
         if (response.StatusCode == HttpStatusCode.Unauthorized)
         {
             if (token == held) Keep(null);
@@ -89,7 +88,7 @@ internal sealed class StudioAccount
             await Task.Delay(TimeSpan.FromSeconds(pairing.interval), cancel);
             var form = new FormUrlEncodedContent(new Dictionary<string, string> { { "device_code", pairing.device_code ?? "" } });
             using var request = Request(HttpMethod.Post, "/api/device/token", null, form);
-            using var response = await Client.SendAsync(request, cancel);
+            using var response = await Library.Client.SendAsync(request, cancel);
             var answer = Json.Deserialize<Dictionary<string, object>>(await response.Content.ReadAsStringAsync());
             if (response.IsSuccessStatusCode && answer?["access_token"] is string issued)
             {
@@ -115,7 +114,7 @@ internal sealed class StudioAccount
     private static async Task Revoke(string held)
     {
         using var request = Request(HttpMethod.Post, "/api/device/revoke", held, null);
-        using var response = await Client.SendAsync(request);
+        using var response = await Library.Client.SendAsync(request);
         response.EnsureSuccessStatusCode();
     }
 
@@ -147,7 +146,7 @@ internal sealed class StudioAccount
     private static async Task<T> Send<T>(HttpMethod method, string path, string? bearer, HttpContent? content, CancellationToken cancel)
     {
         using var request = Request(method, path, bearer, content);
-        using var response = await Client.SendAsync(request, cancel);
+        using var response = await Library.Client.SendAsync(request, cancel);
         return await Read<T>(response);
     }
 
